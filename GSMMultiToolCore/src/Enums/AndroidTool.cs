@@ -1,0 +1,7 @@
+namespace GSMMultiTool.Core.Enums;
+
+public enum AndroidTool
+{
+    Adb,
+    Fastboot,
+}

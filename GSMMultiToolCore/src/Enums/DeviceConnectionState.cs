@@ -1,0 +1,7 @@
+namespace GSMMultiTool.Core.Enums;
+
+public enum DeviceConnectionState
+{
+    Disconnected,
+    Connected,
+}
