@@ -243,9 +243,17 @@ public sealed class AndroidToolRunner : IAndroidToolRunner
             TryKill(process);
         }
 
-        // Let the event handlers drain everything already written so stdout
-        // is complete when the exit code is read.
-        process.WaitForExit(500);
+        // Let the event handlers drain everything already written so stdout is complete when the
+        // exit code is read. Only WaitForExitAsync, not WaitForExit(500), waits for the streams'
+        // end; the bound stays because a child that outlives the tool can hold the pipes open.
+        using var drained = new CancellationTokenSource(TimeSpan.FromMilliseconds(500));
+        try
+        {
+            await process.WaitForExitAsync(drained.Token);
+        }
+        catch (OperationCanceledException)
+        {
+        }
 
         try
         {
