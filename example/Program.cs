@@ -26,7 +26,7 @@ var result = await plugin.ExecuteAsync(
     {
         Brand = Brand.Unknown,
         OperationName = ReadInfoPlugin.ReadInfo,
-        Progress = new Progress<int>(percent => Console.WriteLine($"[progress] {percent}%")),
+        Progress = new ConsoleProgress(),
     },
     CancellationToken.None);
 await plugin.ShutdownAsync(CancellationToken.None);
