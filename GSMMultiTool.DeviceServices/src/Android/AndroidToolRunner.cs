@@ -22,7 +22,7 @@ public sealed class AndroidToolRunner : IAndroidToolRunner
     /// Caches each lookup result per tool, including a null miss, so a tool installed after the
     /// first lookup is not found until a new runner is created.
     /// </summary>
-    private readonly ConcurrentDictionary<AndroidTool, string> _resolved = new();
+    private readonly ConcurrentDictionary<AndroidTool, string?> _resolved = new();
 
     public AndroidToolRunner(string? rootDirectory = null)
     {
