@@ -301,7 +301,7 @@ public sealed class AndroidDeviceService : IDeviceService, IAndroidDeviceProbe
             Brand = MapBrand(Var("product-brand", "brand", "manufacturer")),
             Model = Fallback(Var("product-model", "product"), target.Model, "Unknown"),
             Serial = Fallback(Var("serialno"), target.Serial, "N/A"),
-            Platform = Fallback(Var("hw-revision", "chipset", "cpu-abi", "secure"), product, "N/A"),
+            Platform = Fallback(Var("hw-revision", "chipset", "cpu-abi"), product, "N/A"),
             OsVersion = Fallback(Var("version-baseband", "version-bootloader", "version"), null, "N/A"),
             BootMode = BootMode.Fastboot,
             UsbMode = $"Fastboot ({lockState.ToLowerInvariant()} bootloader)",
